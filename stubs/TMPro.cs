@@ -41,8 +41,8 @@ namespace TMPro
     public class TMP_TextInfo
     {
         public int characterCount, lineCount;
-        public TMP_CharacterInfo[] characterInfo = new TMP_CharacterInfo[0];
-        public TMP_LineInfo[] lineInfo = new TMP_LineInfo[0];
+        public TMP_CharacterInfo[] characterInfo;
+        public TMP_LineInfo[] lineInfo;
         public TMP_MeshInfo[] meshInfo = { new TMP_MeshInfo { vertices = new Vector3[0] } };
     }
 

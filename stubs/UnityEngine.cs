@@ -155,7 +155,7 @@ namespace UnityEngine
     // what the host draws on screen
     public class Mesh
     {
-        public Vector3[] vertices = new Vector3[0];
+        public Vector3[] vertices;
     }
 }
 
