@@ -41,7 +41,6 @@ public class Menu
     {
         var root = new GameObject("MainMenu");
         Label = new GameObject("Label", root).AddComponent<TextMeshProUGUI>();
-        Label.alignment = TextAlignmentOptions.TopLeft;
         Legacy = new GameObject("LegacyLabel", root).AddComponent<Text>();
         Legacy.font = font;
         Legacy.rectTransform.rect = new Rect { width = 20, height = 10 };

@@ -31,15 +31,15 @@ namespace BepInEx.Logging
     // prints level, source and message to the console
     public class ManualLogSource
     {
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        readonly string sourceName;
 
-        public string SourceName { get; private set; }
+        public ManualLogSource(string sourceName) { this.sourceName = sourceName; }
 
         public void LogInfo(object data) { Log("Info", data); }
         public void LogWarning(object data) { Log("Warning", data); }
         public void LogError(object data) { Log("Error", data); }
 
-        void Log(string level, object data) { Console.WriteLine("[" + level + ":" + SourceName + "] " + data); }
+        void Log(string level, object data) { Console.WriteLine("[" + level + ":" + sourceName + "] " + data); }
     }
 }
 

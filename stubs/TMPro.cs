@@ -43,7 +43,7 @@ namespace TMPro
         public int characterCount, lineCount;
         public TMP_CharacterInfo[] characterInfo;
         public TMP_LineInfo[] lineInfo;
-        public TMP_MeshInfo[] meshInfo = { new TMP_MeshInfo { vertices = new Vector3[0] } };
+        public TMP_MeshInfo[] meshInfo = new TMP_MeshInfo[1];
     }
 
     public abstract class TMP_Text : MonoBehaviour
@@ -142,15 +142,14 @@ namespace TMPro
         public TMP_Text textComponent;
     }
 
+    // the SDF atlas is not rendered here
     public class TMP_FontAsset : Object
     {
-        public Font sourceFontFile;
-
         public static TMP_FontAsset CreateFontAsset(Font font, int samplingPointSize, int atlasPadding,
             GlyphRenderMode renderMode, int atlasWidth, int atlasHeight,
             AtlasPopulationMode atlasPopulationMode, bool enableMultiAtlasSupport)
         {
-            return new TMP_FontAsset { sourceFontFile = font };
+            return new TMP_FontAsset();
         }
     }
 
