@@ -4,6 +4,7 @@ using I2.Loc;
 using System;
 using System.Collections.Generic;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using TMPro;
@@ -237,6 +238,51 @@ namespace DalvoNex
                 }
             }
             return sb.ToString();
+        }
+
+        // the rich text tags of a legacy Text: b, i, size, color, material, and quad, which stands alone
+        static readonly Regex TAG = new Regex(@"<(/?)(b|i|size|color|material|quad)\b[^<>]*>");
+
+        // Visual for a rich text line. While the runs are ordered, each tag is one private-use char, a
+        // neutral, so it stays whole; a pair that the order turns close-first is swapped back. The
+        // tags that earlier lines left open are reopened first and closed at the end; open then
+        // holds those that this line leaves open.
+        public static string Visual(string s, List<string> open)
+        {
+            var tags = new List<string>(open);
+            var sb = new StringBuilder();
+            for (int k = 0; k < tags.Count; k++) sb.Append((char)(0xE000 + k));
+            sb.Append(TAG.Replace(s, m => { tags.Add(m.Value); return ((char)(0xE000 + tags.Count - 1)).ToString(); }));
+            var st = new List<int>();
+            var mate = new Dictionary<int, int>();
+            for (int k = 0; k < tags.Count; k++)
+            {
+                var m = TAG.Match(tags[k]);
+                if (m.Groups[2].Value == "quad") continue;
+                if (m.Groups[1].Length == 0) { st.Add(k); continue; }
+                // a close tag ends the last open tag of its name
+                int o = st.FindLastIndex(x => TAG.Match(tags[x]).Groups[2].Value == m.Groups[2].Value);
+                if (o < 0) continue;
+                mate[st[o]] = k;
+                st.RemoveAt(o);
+            }
+            open.Clear();
+            foreach (int o in st) open.Add(tags[o]);
+            for (int o = st.Count - 1; o >= 0; o--)
+            {
+                mate[st[o]] = tags.Count;
+                sb.Append((char)(0xE000 + tags.Count));
+                tags.Add("</" + TAG.Match(tags[st[o]]).Groups[2].Value + ">");
+            }
+            var v = Visual(sb.ToString());
+            var txt = tags.ToArray();
+            foreach (var p in mate)
+                if (v.IndexOf((char)(0xE000 + p.Value)) < v.IndexOf((char)(0xE000 + p.Key)))
+                { txt[p.Key] = tags[p.Value]; txt[p.Value] = tags[p.Key]; }
+            var r = new StringBuilder(v.Length);
+            foreach (char c in v)
+                if (c >= 0xE000 && c < 0xE000 + txt.Length) r.Append(txt[c - 0xE000]); else r.Append(c);
+            return r.ToString();
         }
     }
 
@@ -497,6 +543,7 @@ namespace DalvoNex
                 var sb = new StringBuilder(shaped.Length + 8);
                 // When the generator reports no lines, the whole string is treated as one line.
                 int nl = lines.Count == 0 ? 1 : lines.Count;
+                var open = new List<string>();
                 for (int i = 0; i < nl; i++)
                 {
                     int start = lines.Count == 0 ? 0 : lines[i].startCharIdx;
@@ -510,7 +557,8 @@ namespace DalvoNex
                     // move them to the front of the visual line.
                     string seg = shaped.Substring(start, end - start).TrimEnd('\n', '\r', ' ');
                     if (i > 0) sb.Append('\n');
-                    sb.Append(Bidi.Visual(seg));
+                    // With rich text on, the tags are markup and stay whole; else they are text too.
+                    sb.Append(__instance.supportRichText ? Bidi.Visual(seg, open) : Bidi.Visual(seg));
                 }
 
                 // Keeps the logical string so LegacyPost can put it back. A null __state tells

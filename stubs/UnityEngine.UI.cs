@@ -11,6 +11,8 @@ namespace UnityEngine.UI
         string m_Text = "";
 
         public Font font;
+        // on, as on a new Text
+        public bool supportRichText = true;
         public readonly RectTransform rectTransform = new RectTransform();
 
         public virtual string text

@@ -130,6 +130,10 @@ public class JobTests
         Assert.Equal(new[] { "\uFEA2\uFE98\uFED3 Ocean 42% \uFE8E\uFE92\uFEA3\uFEAE\uFEE3", "\uFE94\uFEA4\uFED4\uFEBB", "[NotoSemiCondensedRussianBold]" },
             Menu.Drawn(menu.Legacy));
         Assert.Equal(logical, menu.Legacy.text);
+        // اضغط هنا in colour, wrapped after اضغط: the tags stay whole, each line in colour
+        menu.Legacy.text = "<color=#FFD700>\u0627\u0636\u063a\u0637 \u0647\u0646\u0627</color>";
+        Assert.Equal(new[] { "<color=#FFD700>\uFEC2\uFED0\uFEBF\uFE8D</color>", "<color=#FFD700>\uFE8E\uFEE8\uFEEB</color>", "[NotoSemiCondensedRussianBold]" },
+            Menu.Drawn(menu.Legacy));
     }
 
     [Fact]
