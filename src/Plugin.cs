@@ -724,9 +724,9 @@ namespace DalvoNex
             // nearest following / preceding strong char decides
             int after = 0, before = 0;
             for (int j = i - 1; j >= 0; j--)
-                if (IsRtl(t[j]) || (t[j] >= 0x0621 && t[j] <= 0x064A)) { after = 2; break; } else if (IsLtr(t[j])) { after = 1; break; }
-            for (int j = i + 1; j < t.Length; j++)
                 if (IsRtl(t[j]) || (t[j] >= 0x0621 && t[j] <= 0x064A)) { before = 2; break; } else if (IsLtr(t[j])) { before = 1; break; }
+            for (int j = i + 1; j < t.Length; j++)
+                if (IsRtl(t[j]) || (t[j] >= 0x0621 && t[j] <= 0x064A)) { after = 2; break; } else if (IsLtr(t[j])) { after = 1; break; }
             // Parentheses with LTR text on both sides keep their glyph. Any RTL neighbour causes a
             // swap.
             if (after == 1 && before == 1) return c;     // english paren
