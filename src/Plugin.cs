@@ -18,11 +18,11 @@ namespace DalvoNex
     [BepInPlugin("com.dalvonex.raft", "DalvoNex Arabic", "1.0.0")]
     public class Plugin : BaseUnityPlugin
     {
-        internal static BepInEx.Logging.ManualLogSource L;
+        internal static BepInEx.Logging.ManualLogSource Log;
 
         private void Awake()
         {
-            L = Logger;
+            Log = Logger;
             try
             {
                 var h = new Harmony("com.dalvonex.raft");
@@ -31,9 +31,9 @@ namespace DalvoNex
                 // A new scene may load the font, so the lookup is repeated. DefaultArabic runs
                 // only once per session.
                 SceneManager.sceneLoaded += (s, m) => { Fonts.Init(); DefaultArabic(); };
-                L.LogInfo("DalvoNex Arabic loaded");
+                Log.LogInfo("DalvoNex Arabic loaded");
             }
-            catch (Exception e) { L.LogError("init: " + e); }
+            catch (Exception e) { Log.LogError("init: " + e); }
         }
 
         // first install: Arabic as the default UI language
@@ -53,10 +53,10 @@ namespace DalvoNex
                     LocalizationManager.CurrentLanguage = "\u0627\u0644\u0639\u0631\u0628\u064a\u0629";
                     PlayerPrefs.SetInt("DalvoNex_ArabicDefault", 1);
                     PlayerPrefs.Save();
-                    L.LogInfo("language set to Arabic");
+                    Log.LogInfo("language set to Arabic");
                 }
             }
-            catch (Exception e) { L.LogError("default language: " + e); }
+            catch (Exception e) { Log.LogError("default language: " + e); }
         }
     }
 
@@ -96,16 +96,16 @@ namespace DalvoNex
                             if (f != null && f.name == want)
                             {
                                 Legacy = f;
-                                Plugin.L.LogInfo(want + " has arabic: " + f.HasCharacter('\uFE8D') + " dynamic: " + f.dynamic);
+                                Plugin.Log.LogInfo(want + " has arabic: " + f.HasCharacter('\uFE8D') + " dynamic: " + f.dynamic);
                                 break;
                             }
-                        if (Legacy != null) { Plugin.L.LogInfo("arabic font: " + want); break; }
+                        if (Legacy != null) { Plugin.Log.LogInfo("arabic font: " + want); break; }
                     }
                     if (Legacy == null)
                     {
                         // Only the first three misses are logged, since Init runs on every scene
                         // load.
-                        if (warned++ < 3) Plugin.L.LogWarning("arabic font not found (" + all.Length + " fonts loaded)");
+                        if (warned++ < 3) Plugin.Log.LogWarning("arabic font not found (" + all.Length + " fonts loaded)");
                         return;
                     }
                 }
@@ -128,12 +128,12 @@ namespace DalvoNex
                         // Inserted first so it wins over other fallbacks. The Contains check stops
                         // a second insert on a scene reload.
                         if (fb != null && !fb.Contains(Tmp)) fb.Insert(0, Tmp);
-                        Plugin.L.LogInfo("TMP arabic fallback ready");
+                        Plugin.Log.LogInfo("TMP arabic fallback ready");
                     }
-                    else Plugin.L.LogWarning("CreateFontAsset failed");
+                    else Plugin.Log.LogWarning("CreateFontAsset failed");
                 }
             }
-            catch (Exception e) { Plugin.L.LogError("fonts: " + e); }
+            catch (Exception e) { Plugin.Log.LogError("fonts: " + e); }
         }
     }
 
@@ -297,7 +297,7 @@ namespace DalvoNex
             new ConditionalWeakTable<Text, Font>();
         static int errors;
 
-        static void Err(string w, Exception e) { if (errors++ < 40) Plugin.L.LogError(w + ": " + e); }
+        static void Err(string w, Exception e) { if (errors++ < 40) Plugin.Log.LogError(w + ": " + e); }
 
         public static void Apply(Harmony h)
         {
