@@ -390,16 +390,16 @@ namespace DalvoNex
                 bool changed = false;
                 int nl = ti.lineCount;
                 var idxs = new List<int>[nl];
-                var penAr = new float[nl][];
-                var mirAr = new float[nl][];
-                var wAr = new float[nl];
+                var pens = new float[nl][];
+                var mirrored = new float[nl][];
+                var widths = new float[nl];
                 float maxW = float.MinValue;
                 int multi = 0;
                 for (int li = 0; li < nl; li++)
                 {
-                    var li0 = ti.lineInfo[li];
+                    var line = ti.lineInfo[li];
                     var lst = new List<int>();
-                    for (int i = li0.firstCharacterIndex; i <= li0.lastCharacterIndex && i < ti.characterCount; i++)
+                    for (int i = line.firstCharacterIndex; i <= line.lastCharacterIndex && i < ti.characterCount; i++)
                         if (ch[i].isVisible) lst.Add(i);
                     int n = lst.Count;
                     if (n == 0) continue;
@@ -424,8 +424,8 @@ namespace DalvoNex
                     // A null result means no RTL glyph is on this line, so the original pens are
                     // used and the offset d becomes 0.
                     float[] mir = Arabic.MirrorLine(pen, adv, cch, n) ?? pen;
-                    idxs[li] = lst; penAr[li] = pen; mirAr[li] = mir;
-                    wAr[li] = lw;
+                    idxs[li] = lst; pens[li] = pen; mirrored[li] = mir;
+                    widths[li] = lw;
                     if (lw > maxW) maxW = lw;
                     multi++;
                 }
@@ -440,11 +440,11 @@ namespace DalvoNex
                     if (idxs[li] == null) continue;
                     // Example: widest line ends at 300 and this line ends at 240, so every glyph
                     // on it moves 60 to the right.
-                    float shift = blk ? maxW - wAr[li] : 0f;
+                    float shift = blk ? maxW - widths[li] : 0f;
                     var lst = idxs[li];
                     for (int j = 0; j < lst.Count; j++)
                     {
-                        float d = (mirAr[li][j] - penAr[li][j]) + shift;
+                        float d = (mirrored[li][j] - pens[li][j]) + shift;
                         if (d == 0f) continue;
                         var c = ch[lst[j]];
                         var v = ti.meshInfo[c.materialReferenceIndex].vertices;
