@@ -301,8 +301,7 @@ namespace DalvoNex
 
         public static void Apply(Harmony h)
         {
-            var tmp = typeof(TMP_Text);
-            var gen = AccessTools.Method(tmp, "PopulateTextBackingArray",
+            var gen = AccessTools.Method(typeof(TMP_Text), "PopulateTextBackingArray",
                 new Type[] { typeof(string), typeof(int), typeof(int) });
             h.Patch(gen, prefix: new HarmonyMethod(typeof(Patches), "TmpShape"));
 
